@@ -86,10 +86,29 @@ namespace SelreVia.Services.Roblox
         /// 60-second timeout covers every request, including a multipart upload of up to 50 MB, and
         /// a timeout surfaces as an exception that each method catches.
         /// </summary>
-        private static readonly HttpClient HttpClient = new HttpClient
+        private static readonly HttpClient HttpClient = new HttpClient(new BaseAddressOverrideHandler())
         {
             Timeout = TimeSpan.FromSeconds(60)
         };
+
+        /// <summary>
+        /// When SELREVIA_ROBLOX_URL is set, every request goes to that address with its own path
+        /// and query; the apis, users and groups routes differ in path, so one server answers all.
+        /// </summary>
+        private sealed class BaseAddressOverrideHandler : DelegatingHandler
+        {
+            public BaseAddressOverrideHandler() : base(new HttpClientHandler()) { }
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken cancellationToken)
+            {
+                string? baseUrl = Environment.GetEnvironmentVariable("SELREVIA_ROBLOX_URL");
+                if (!string.IsNullOrWhiteSpace(baseUrl) && request.RequestUri != null)
+                {
+                    request.RequestUri = new Uri(baseUrl.TrimEnd('/') + request.RequestUri.PathAndQuery);
+                }
+                return base.SendAsync(request, cancellationToken);
+            }
+        }
 
         /// <summary>
         /// Forces UploadAudioAssetAsync into its simulated path even with a real key; the other
