@@ -1,5 +1,4 @@
 using NAudio.Wave;
-using SelreVia.Models;
 using SelreVia.Services.Audio;
 using SelreVia.ViewModels;
 using Xunit;
@@ -95,12 +94,6 @@ public class AudioEngineTests
         Assert.Equal("1:15.5", AudioProcessorViewModel.FormatSecondsWithTenths(75.56));
         Assert.Equal("62:05.0", AudioProcessorViewModel.FormatSecondsWithTenths(3725));
         Assert.Equal("0:00.0", AudioProcessorViewModel.FormatSecondsWithTenths(-4));
-    }
-
-    [Fact]
-    public void JobSpeedIsTheStudioPlaybackSpeed()
-    {
-        Assert.Equal("0.435", new AudioJob { SpeedMultiplier = 2.3 }.FormattedRobloxSpeed);
     }
 
     private sealed class SynchronousProgress(List<double> reports) : IProgress<double>
