@@ -742,8 +742,8 @@ namespace SelreVia.ViewModels
 
         /// <summary>
         /// Splits the processed file if there is one, otherwise the source, into parts of
-        /// MultipartPartDuration seconds under exports/parts, and replaces the shown list with the
-        /// result.
+        /// MultipartPartDuration seconds (at least 10 s, as the summary counts them) under
+        /// exports/parts, and replaces the shown list with the result.
         /// </summary>
         private void ExecuteSplitMultipart()
         {
@@ -754,7 +754,7 @@ namespace SelreVia.ViewModels
             // CreateDirectory does nothing when the folder already exists.
             Directory.CreateDirectory(outDir);
 
-            var parts = _audioEngine.SplitMultipart(fileToSplit, outDir, MultipartPartDuration, SongTitle);
+            var parts = _audioEngine.SplitMultipart(fileToSplit, outDir, Math.Max(10, MultipartPartDuration), SongTitle);
             MultipartParts.Clear();
             foreach (var p in parts)
             {
