@@ -69,11 +69,11 @@ public class AudioEngineTests
         string tone = TestEnvironment.WriteTone(Path.Combine(Dir, "split.wav"), 5.0);
 
         string partsDir = Directory.CreateDirectory(Path.Combine(Dir, "parts")).FullName;
-        var parts = new AudioEngineService().SplitMultipart(tone, partsDir, 2.0, "Song");
+        var parts = new AudioEngineService().SplitMultipart(tone, partsDir, 2.0, "AC/DC Song");
 
         Assert.Equal(3, parts.Count);
-        Assert.Equal("Song - Part 03", parts[2].Title);
-        Assert.EndsWith("Song_Part03.wav", parts[2].ProcessedFilePath);
+        Assert.Equal("AC/DC Song - Part 03", parts[2].Title);
+        Assert.Equal(Path.Combine(partsDir, "ACDC Song_Part03.wav"), parts[2].ProcessedFilePath);
         Assert.Equal(4.0, parts[2].StartSeconds);
         Assert.Equal(5.0, parts[2].EndSeconds, 3);
         Assert.All(parts, p => Assert.True(File.Exists(p.ProcessedFilePath)));

@@ -74,5 +74,12 @@ public class BatchImportTests
         Assert.True(completed);
         Assert.Equal(1.0, batch.OverallProgress);
         Assert.StartsWith("Selesai! 2 link berhasil diproses, 1 gagal.", batch.OverallStatus);
+
+        // A downloads folder that can't be made ends the run and releases the buttons.
+        Directory.Delete(Path.Combine(root, "downloads"), true);
+        File.WriteAllText(Path.Combine(root, "downloads"), "");
+        await batch.ExecuteBatchImportAsync();
+        Assert.False(batch.IsProcessing);
+        Assert.StartsWith("Gagal menyiapkan batch", batch.OverallStatus);
     }
 }

@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using SelreVia.Models;
 using SelreVia.Services.Roblox;
 using SelreVia.Services.Security;
@@ -36,13 +37,22 @@ public class StorageAndSecurityTests
         var db = DatabaseService.Instance;
 
         var first = new RobloxAccount { Name = "One", EncryptedApiKey = "k1", CreatorId = "1", CreatedAt = DateTime.UtcNow.AddMinutes(-1) };
-        var second = new RobloxAccount { Name = "Two", EncryptedApiKey = "k2", CreatorId = "2", CommunityId = "9", IsActive = true };
+        var second = new RobloxAccount { Name = "Two", EncryptedApiKey = "k2", CreatorId = "2", CommunityId = "9", IsActive = true, RoblosecurityCookie = "session-cookie" };
         await db.SaveAccountAsync(first);
         await db.SaveAccountAsync(second);
         var accounts = await db.GetAccountsAsync();
         Assert.Equal(new[] { "Two", "One" }, accounts.Select(a => a.Name));
         Assert.Equal("9", accounts[0].CommunityId);
         Assert.Null(accounts[1].LastUsed);
+        Assert.Equal("session-cookie", accounts[0].RoblosecurityCookie);
+        using (var conn = new SqliteConnection($"Data Source={Path.Combine(db.WorkspaceRoot, "database", "selrevia.sqlite")}"))
+        {
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "SELECT roblosecurity_cookie FROM accounts WHERE id = $id";
+            cmd.Parameters.AddWithValue("$id", second.Id);
+            Assert.DoesNotContain("session-cookie", (string)cmd.ExecuteScalar()!);
+        }
 
         await db.SetActiveAccountAsync(first.Id);
         accounts = await db.GetAccountsAsync();

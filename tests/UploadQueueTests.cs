@@ -79,6 +79,8 @@ public class UploadQueueTests
         string root = TestEnvironment.FreshWorkspace();
         var account = await AddAccountAsync("real-key");
         var job = NewJob(root, account, "Stand In Song");
+        // An mp3 of the same name left from another song must not be sent in place of this wav.
+        File.WriteAllText(Path.ChangeExtension(job.FilePathToUpload, ".mp3"), "stale mp3");
 
         await UploadAsync(job);
 

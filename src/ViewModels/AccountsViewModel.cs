@@ -302,8 +302,8 @@ namespace SelreVia.ViewModels
             // the user can correct them.
             if (existingAccount == null)
             {
-                StatusFeedback = "Akun tidak ditemukan di database.";
                 CancelEdit();
+                StatusFeedback = "Akun tidak ditemukan di database.";
                 return;
             }
 

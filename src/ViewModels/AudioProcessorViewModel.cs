@@ -457,7 +457,7 @@ namespace SelreVia.ViewModels
             // Seek commands act only on a double parameter and move the shown position at once,
             // because the timer does not tick while paused.
             SeekOriginalCommand = new RelayCommand(p => { if (p is double sec) { _audioEngine.SeekOriginal(sec); OriginalCurrentTime = sec; } });
-            SeekProcessedCommand = new RelayCommand(p => { if (p is double sec) { _audioEngine.SeekProcessed(sec); ProcessedCurrentTime = sec; } });
+            SeekProcessedCommand = new RelayCommand(p => { if (p is double sec) { _audioEngine.SeekProcessed(sec); ProcessedCurrentTime = sec; OnPropertyChanged(nameof(FormattedProcessedCurrent)); } });
             // The playhead markers use the same 0.2 s gap and 3600 s fallback as the typed trim
             // fields, but they go through the seconds setters, so the text fields are reformatted.
             SetStartToPlayheadCommand = new RelayCommand(() => { TrimStartSeconds = Math.Clamp(OriginalCurrentTime, 0, Math.Max(0, TrimEndSeconds - 0.2)); });
@@ -588,6 +588,9 @@ namespace SelreVia.ViewModels
             SourceFilePath = path;
             // The title starts as the file name; a download replaces it afterwards.
             SongTitle = Path.GetFileNameWithoutExtension(path);
+            // The previous song's export no longer belongs to this source, so splitting and
+            // uploading fall back to the new file until it is processed.
+            ProcessedFilePath = string.Empty;
 
             _audioEngine.LoadOriginal(path);
 
@@ -878,7 +881,9 @@ namespace SelreVia.ViewModels
         {
             if (seconds < 0) seconds = 0;
             var ts = TimeSpan.FromSeconds(seconds);
-            int tenths = (int)((seconds - Math.Floor(seconds)) * 10);
+            // Decimal keeps the fraction exact, so 75.3 gives tenths 3 rather than 2.999... cut
+            // to 2.
+            int tenths = (int)(((decimal)seconds - Math.Floor((decimal)seconds)) * 10);
             return $"{(int)ts.TotalMinutes}:{ts.Seconds:D2}.{tenths}";
         }
 

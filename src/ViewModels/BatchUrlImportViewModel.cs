@@ -404,10 +404,22 @@ namespace SelreVia.ViewModels
             var workspaceDownload = Path.Combine(DatabaseService.Instance.WorkspaceRoot, "downloads");
             var workspaceExport = Path.Combine(DatabaseService.Instance.WorkspaceRoot, "exports");
 
-            Directory.CreateDirectory(workspaceDownload);
-            Directory.CreateDirectory(workspaceExport);
+            List<RobloxAccount> allAccounts;
+            try
+            {
+                Directory.CreateDirectory(workspaceDownload);
+                Directory.CreateDirectory(workspaceExport);
 
-            var allAccounts = await DatabaseService.Instance.GetAccountsAsync();
+                allAccounts = await DatabaseService.Instance.GetAccountsAsync();
+            }
+            catch (Exception ex)
+            {
+                // Without its folders or accounts no item can run, so the batch ends here and the
+                // buttons are released.
+                OverallStatus = $"Gagal menyiapkan batch: {ex.Message}";
+                IsProcessing = false;
+                return;
+            }
             // Uses the active account, or else the first one; with no accounts it is null and
             // queued jobs fall back to empty IDs and default names.
             var activeAccount = allAccounts.FirstOrDefault(a => a.IsActive) ?? allAccounts.FirstOrDefault();

@@ -647,7 +647,8 @@ public class AudioEngineService : IDisposable
             // wherever the previous read stopped.
             double startTime = i * partDurationSeconds;
             double endTime = Math.Min(totalDuration, (i + 1) * partDurationSeconds);
-            var partFileName = $"{baseTitle}_Part{(i + 1):D2}.wav";
+            // Characters a file name can't hold, such as / or | in a downloaded title, are dropped.
+            var partFileName = $"{string.Concat(baseTitle.Split(Path.GetInvalidFileNameChars()))}_Part{(i + 1):D2}.wav";
             var partPath = Path.Combine(outputDir, partFileName);
 
             // Read audio section
@@ -773,12 +774,15 @@ public class AudioEngineService : IDisposable
             // where the old one was.
             var pos = _originalFileReader.CurrentTime;
 
+            // The old player raises its stop event after Stop, so its handler is detached first
+            // and listeners do not take the new player for stopped.
+            _originalPlayer.PlaybackStopped -= OnOriginalPlayerStopped;
             _originalPlayer.Stop();
             _originalPlayer.Dispose();
 
             _originalPlayer = new WaveOutEvent { DeviceNumber = _outputDeviceNumber };
             _originalPlayer.Init(_originalFileReader);
-            _originalPlayer.PlaybackStopped += (_, _) => OriginalPlaybackStopped?.Invoke();
+            _originalPlayer.PlaybackStopped += OnOriginalPlayerStopped;
             _originalFileReader.CurrentTime = pos;
 
             if (wasPlayingOriginal)
@@ -793,12 +797,13 @@ public class AudioEngineService : IDisposable
             bool wasPlayingProcessed = IsProcessedPlaying;
             var pos = _processedFileReader.CurrentTime;
 
+            _processedPlayer.PlaybackStopped -= OnProcessedPlayerStopped;
             _processedPlayer.Stop();
             _processedPlayer.Dispose();
 
             _processedPlayer = new WaveOutEvent { DeviceNumber = _outputDeviceNumber };
             _processedPlayer.Init(_processedFileReader);
-            _processedPlayer.PlaybackStopped += (_, _) => ProcessedPlaybackStopped?.Invoke();
+            _processedPlayer.PlaybackStopped += OnProcessedPlayerStopped;
             _processedFileReader.CurrentTime = pos;
 
             if (wasPlayingProcessed)
@@ -821,6 +826,8 @@ public class AudioEngineService : IDisposable
 
     public event Action? OriginalPlaybackStopped;
     public event Action? ProcessedPlaybackStopped;
+    private void OnOriginalPlayerStopped(object? sender, StoppedEventArgs e) => OriginalPlaybackStopped?.Invoke();
+    private void OnProcessedPlayerStopped(object? sender, StoppedEventArgs e) => ProcessedPlaybackStopped?.Invoke();
 
     /// <summary>
     /// Positions read 0 when nothing is loaded.
@@ -846,7 +853,7 @@ public class AudioEngineService : IDisposable
         _originalFileReader = new AudioFileReader(filePath) { Volume = _originalVolume };
         _originalPlayer = new WaveOutEvent { DeviceNumber = _outputDeviceNumber };
         _originalPlayer.Init(_originalFileReader);
-        _originalPlayer.PlaybackStopped += (_, _) => OriginalPlaybackStopped?.Invoke();
+        _originalPlayer.PlaybackStopped += OnOriginalPlayerStopped;
     }
 
     public void LoadProcessed(string filePath)
@@ -856,7 +863,7 @@ public class AudioEngineService : IDisposable
         _processedFileReader = new AudioFileReader(filePath) { Volume = _processedVolume };
         _processedPlayer = new WaveOutEvent { DeviceNumber = _outputDeviceNumber };
         _processedPlayer.Init(_processedFileReader);
-        _processedPlayer.PlaybackStopped += (_, _) => ProcessedPlaybackStopped?.Invoke();
+        _processedPlayer.PlaybackStopped += OnProcessedPlayerStopped;
     }
 
     public void PlayOriginal() => _originalPlayer?.Play();

@@ -272,25 +272,25 @@ namespace SelreVia.Services.Roblox
                     if (ext == ".wav" || ext == ".m4a" || ext == ".aac" || ext == ".flac" || fileInfo.Length > 18 * 1024 * 1024)
                     {
                         // The MP3 is written beside the source under the same name, so song.wav
-                        // becomes song.mp3. An existing non-empty file at that path is reused
-                        // without re-encoding. For an .mp3 over 18 MB the target is the source
-                        // itself, which already exists, so nothing is converted and the 50 MB
-                        // check alone decides.
+                        // becomes song.mp3, and is encoded anew each time, replacing any file
+                        // already there. For an .mp3 over 18 MB the target is the source itself,
+                        // so nothing is converted and the 50 MB check alone decides.
                         string convertedMp3Path = System.IO.Path.ChangeExtension(audioFilePath, ".mp3");
                         try
                         {
-                            if (!System.IO.File.Exists(convertedMp3Path) || new System.IO.FileInfo(convertedMp3Path).Length == 0)
+                            if (ext != ".mp3")
                             {
                                 // Encodes at 192000 bits per second, which is 24000 bytes per
                                 // second; at that rate the 50 MB ceiling of 52428800 bytes holds
-                                // about 2184 seconds, roughly 36 minutes of audio.
-                                Audio.AudioEngineService.ConvertToMp3(audioFilePath, convertedMp3Path, 192000);
+                                // about 2184 seconds, roughly 36 minutes of audio. A failed
+                                // encoding returns the source path.
+                                convertedMp3Path = Audio.AudioEngineService.ConvertToMp3(audioFilePath, convertedMp3Path, 192000);
                             }
 
-                            // The upload switches to the MP3 only when it exists with content, so
-                            // a failed or empty conversion leaves the original path and extension
-                            // in place.
-                            if (System.IO.File.Exists(convertedMp3Path) && new System.IO.FileInfo(convertedMp3Path).Length > 0)
+                            // The upload switches to the MP3 only when this conversion wrote it
+                            // with content, so a failed or empty conversion leaves the original
+                            // path and extension in place.
+                            if (convertedMp3Path != audioFilePath && System.IO.File.Exists(convertedMp3Path) && new System.IO.FileInfo(convertedMp3Path).Length > 0)
                             {
                                 uploadPath = convertedMp3Path;
                                 ext = ".mp3";

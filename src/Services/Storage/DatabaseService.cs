@@ -14,6 +14,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using SelreVia.Models;
+using SelreVia.Services.Security;
 
 namespace SelreVia.Services.Storage
 {
@@ -387,7 +388,7 @@ namespace SelreVia.Services.Storage
                     StatusMessage = reader.IsDBNull(10) ? "Not Tested" : reader.GetString(10),
                     CommunityId = reader.FieldCount > 11 && !reader.IsDBNull(11) ? reader.GetString(11) : "",
                     CommunityName = reader.FieldCount > 12 && !reader.IsDBNull(12) ? reader.GetString(12) : "",
-                    RoblosecurityCookie = reader.FieldCount > 13 && !reader.IsDBNull(13) ? reader.GetString(13) : ""
+                    RoblosecurityCookie = reader.FieldCount > 13 && !reader.IsDBNull(13) ? DecryptCookie(reader.GetString(13)) : ""
                 });
             }
             return accounts;
@@ -423,12 +424,23 @@ namespace SelreVia.Services.Storage
             cmd.Parameters.AddWithValue("$used", acc.LastUsed?.ToString("o") ?? (object)DBNull.Value);
             cmd.Parameters.AddWithValue("$msg", acc.StatusMessage);
             // Null community and cookie values are stored as empty strings, matching what the
-            // reader returns for them.
+            // reader returns for them. The cookie is a session credential, so it is protected
+            // like the API key.
             cmd.Parameters.AddWithValue("$cid", acc.CommunityId ?? "");
             cmd.Parameters.AddWithValue("$cname", acc.CommunityName ?? "");
-            cmd.Parameters.AddWithValue("$cookie", acc.RoblosecurityCookie ?? "");
+            cmd.Parameters.AddWithValue("$cookie", EncryptionService.Encrypt(acc.RoblosecurityCookie ?? ""));
 
             await cmd.ExecuteNonQueryAsync();
+        }
+
+        /// <summary>
+        /// A cookie saved before it was protected is stored plain; it does not decrypt and is
+        /// returned as stored.
+        /// </summary>
+        private static string DecryptCookie(string stored)
+        {
+            string cookie = EncryptionService.Decrypt(stored);
+            return cookie.Length > 0 ? cookie : stored;
         }
 
         public async Task DeleteAccountAsync(string id)

@@ -471,6 +471,17 @@ namespace SelreVia.Views.Controls
             }
         }
 
+        /// <summary>
+        /// Capture taken away mid-drag (another window, a dialog) ends the drag, since the
+        /// button-up will not arrive here.
+        /// </summary>
+        protected override void OnLostMouseCapture(MouseEventArgs e)
+        {
+            base.OnLostMouseCapture(e);
+            _isDraggingSeek = false;
+            InvalidateVisual();
+        }
+
         protected override void OnMouseLeave(MouseEventArgs e)
         {
             base.OnMouseLeave(e);

@@ -184,13 +184,14 @@ namespace SelreVia.Views.Dialogs
         private void TxtRobloxName_TextChanged(object sender, TextChangedEventArgs e)
         {
             // Mirrors a non-blank trimmed name into the header; clearing the box leaves the last
-            // non-blank name shown.
+            // non-blank name shown. The description is then rebuilt from the new name.
             if (_isInitializing || _isBatchMode) return;
 
             if (TxtSongName != null && !string.IsNullOrWhiteSpace(TxtRobloxName.Text))
             {
                 TxtSongName.Text = TxtRobloxName.Text.Trim();
             }
+            UpdateCalculations();
         }
 
         private void UpdateCalculations()
