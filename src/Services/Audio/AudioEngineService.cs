@@ -129,8 +129,7 @@ public class AudioEngineService : IDisposable
     /// </summary>
     public static List<float> ExtractWaveformPeaks(string filePath, int peakCount = 120)
     {
-        var result = ExtractWaveformData(filePath, peakCount);
-        return result.Item1;
+        return ExtractWaveformData(filePath, peakCount).Peaks;
     }
 
     private static List<float> CreateDummyPeaks(int peakCount)
@@ -194,7 +193,7 @@ public class AudioEngineService : IDisposable
 
             var channels = reader.WaveFormat.Channels;
             var inputSampleRate = reader.WaveFormat.SampleRate;
-            const int mastersampleRate = 48000; // Output at 48 kHz
+            const int sampleRate = 48000; // Output at 48 kHz
             // Clamping the speed to 0.25..8.0 keeps the output between four times and one eighth
             // of the input length.
             var safeSpeed = Math.Max(0.25, Math.Min(8.0, speedMultiplier));
@@ -207,15 +206,13 @@ public class AudioEngineService : IDisposable
                 Volume = gainFactor
             };
 
-            // Resample to mastersampleRate if necessary
-            if (inputSampleRate != mastersampleRate)
+            // Resample to sampleRate if necessary
+            if (inputSampleRate != sampleRate)
             {
                 // The resampler sits after the gain, and everything downstream, including
                 // samplesToRead, is counted at 48 kHz.
-                provider = new WdlResamplingSampleProvider(provider, mastersampleRate);
+                provider = new WdlResamplingSampleProvider(provider, sampleRate);
             }
-
-            int sampleRate = mastersampleRate;
 
             // The bound is in interleaved samples at the output rate, so a 170 s stereo trim is
             // ceil(170 × 48000 × 2) = 16,320,000 samples. Untrimmed reads run until the provider
@@ -660,16 +657,16 @@ public class AudioEngineService : IDisposable
             using var writer = new WaveFileWriter(partPath, waveFormat);
             
             // Number of bytes to write for this part
-            long samplesToWrite = (long)((endTime - startTime) * sampleRate * channels * 4); // 4 bytes per float32 sample
+            long bytesToWrite = (long)((endTime - startTime) * sampleRate * channels * 4); // 4 bytes per float32 sample
             // The budget counts bytes of 32-bit float input, although the output is 16-bit. A 60 s
             // stereo 44.1 kHz part is 60 × 44100 × 2 × 4 = 21,168,000 bytes, read 4096 bytes (1024
             // floats) at a time.
             byte[] buffer = new byte[4096];
             long totalWritten = 0;
 
-            while (totalWritten < samplesToWrite)
+            while (totalWritten < bytesToWrite)
             {
-                int bytesToRead = (int)Math.Min(buffer.Length, samplesToWrite - totalWritten);
+                int bytesToRead = (int)Math.Min(buffer.Length, bytesToWrite - totalWritten);
                 var floatSamples = new float[bytesToRead / 4];
                 int read = reader.Read(floatSamples, 0, floatSamples.Length);
                 // A zero read means the source ended early, so the part keeps whatever was written
@@ -686,7 +683,7 @@ public class AudioEngineService : IDisposable
                     pcm16[k * 2 + 1] = (byte)((s >> 8) & 0xFF);
                 }
                 writer.Write(pcm16, 0, pcm16.Length);
-                // Progress counts float bytes, matching samplesToWrite rather than the 2 bytes per
+                // Progress counts float bytes, matching bytesToWrite rather than the 2 bytes per
                 // sample actually written.
                 totalWritten += read * 4;
             }
@@ -727,9 +724,9 @@ public class AudioEngineService : IDisposable
     /// The first entry is always the default device (-1), so the list is never empty even when
     /// enumeration throws. The other entries follow WaveOut numbering from 0.
     /// </summary>
-    public static System.Collections.Generic.List<AudioOutputDevice> GetOutputDevices()
+    public static List<AudioOutputDevice> GetOutputDevices()
     {
-        var devices = new System.Collections.Generic.List<AudioOutputDevice>();
+        var devices = new List<AudioOutputDevice>();
         
         // Add standard Windows default device entry
         devices.Add(new AudioOutputDevice
