@@ -220,11 +220,10 @@ namespace SelreVia.Services.Roblox
             {
                 using (var form = new MultipartFormDataContent())
                 {
-                    var assetTypeStr = "Audio";
                     // Only the display name passes through the sanitizer; the description is sent
                     // as given, or falls back to the raw unsanitized display name when blank.
                     var sanitizedDisplayName = MetadataSanitizer.SanitizeRobloxName(displayName);
-                    var sanitizedDescription = string.IsNullOrWhiteSpace(description) ? displayName : description;
+                    var uploadDescription = string.IsNullOrWhiteSpace(description) ? displayName : description;
 
                     object creatorPayload;
                     // Group ownership needs both the Group target type and a non-empty target id;
@@ -244,9 +243,9 @@ namespace SelreVia.Services.Roblox
                     // 0.
                     var requestJsonObj = new
                     {
-                        assetType = assetTypeStr,
+                        assetType = "Audio",
                         displayName = sanitizedDisplayName,
-                        description = sanitizedDescription,
+                        description = uploadDescription,
                         creationContext = new
                         {
                             creator = creatorPayload,
@@ -302,18 +301,18 @@ namespace SelreVia.Services.Roblox
                         }
                     }
 
-                    var fileInfo2 = new System.IO.FileInfo(uploadPath);
+                    var uploadFileInfo = new System.IO.FileInfo(uploadPath);
                     // Checked on the file that will actually be sent. The limit is 50 MiB,
                     // 52428800 bytes, and form overhead is not counted, so a file just under it
                     // can still be refused by the server; the body-size text check further down
                     // handles that case.
-                    if (fileInfo2.Length >= 50 * 1024 * 1024)
+                    if (uploadFileInfo.Length >= 50 * 1024 * 1024)
                     {
                         return new RobloxUploadResult
                         {
                             Success = false,
                             Status = JobStatus.Failed,
-                            Message = $"Ukuran file audio ({fileInfo2.Length / 1048576.0:0.0} MB) melebihi batas request server Roblox API (50 MB). Silakan gunakan fitur 'Multipart Music Splitting' untuk memotong lagu panjang."
+                            Message = $"Ukuran file audio ({uploadFileInfo.Length / 1048576.0:0.0} MB) melebihi batas request server Roblox API (50 MB). Silakan gunakan fitur 'Multipart Music Splitting' untuk memotong lagu panjang."
                         };
                     }
 
@@ -671,18 +670,15 @@ namespace SelreVia.Services.Roblox
             string cleanId = targetId.Trim();
 
             // Method 1: Group subject grant
-            bool success1 = await SendPermissionRequestAsync(assetId, cleanId, "Group", rawApiKey);
-            if (success1)
+            if (await SendPermissionRequestAsync(assetId, cleanId, "Group", rawApiKey))
                 return true;
 
             // Method 2: Universe subject grant
-            bool success2 = await SendPermissionRequestAsync(assetId, cleanId, "Universe", rawApiKey);
-            if (success2)
+            if (await SendPermissionRequestAsync(assetId, cleanId, "Universe", rawApiKey))
                 return true;
 
             // Method 3: Alternative API Endpoint (asset-permissions-api/v1/assets/permissions)
-            bool success3 = await SendAltPermissionRequestAsync(assetId, cleanId, rawApiKey);
-            return success3;
+            return await SendAltPermissionRequestAsync(assetId, cleanId, rawApiKey);
         }
 
         /// <summary>
