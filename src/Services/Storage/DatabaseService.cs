@@ -327,19 +327,19 @@ namespace SelreVia.Services.Storage
             {
                 // Adding a column that already exists fails; the error is swallowed so only older
                 // databases gain the column and newer ones are left unchanged.
-                using var cmdCom = conn.CreateCommand();
-                cmdCom.CommandText = "ALTER TABLE accounts ADD COLUMN community_id TEXT;";
+                using var cmdCommunityId = conn.CreateCommand();
+                cmdCommunityId.CommandText = "ALTER TABLE accounts ADD COLUMN community_id TEXT;";
                 // For databases created by the statement above this column already exists, so this
                 // ALTER fails and is ignored; only older files gain the column.
-                cmdCom.ExecuteNonQuery();
+                cmdCommunityId.ExecuteNonQuery();
             }
             catch { }
 
             try
             {
-                using var cmdCom2 = conn.CreateCommand();
-                cmdCom2.CommandText = "ALTER TABLE accounts ADD COLUMN community_name TEXT;";
-                cmdCom2.ExecuteNonQuery();
+                using var cmdCommunityName = conn.CreateCommand();
+                cmdCommunityName.CommandText = "ALTER TABLE accounts ADD COLUMN community_name TEXT;";
+                cmdCommunityName.ExecuteNonQuery();
             }
             catch { }
 
