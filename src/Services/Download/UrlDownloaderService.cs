@@ -1,8 +1,8 @@
 /*
  * Turns a user-supplied link into a saved audio file, or into a track list for import.
- * DownloadAudioAsync is the entry point: it refuses _spotify playlist/album links, sends _spotify
+ * DownloadAudioAsync is the entry point: it refuses Spotify playlist/album links, sends Spotify
  * track links through DownloadSpotifyTrackAsync, downloads the best audio-only stream for YouTube
- * hosts, and streams any other absolute URL straight to disk. For _spotify tracks,
+ * hosts, and streams any other absolute URL straight to disk. For Spotify tracks,
  * FindBestYoutubeMatchAsync searches YouTube and ranks up to six results by CalculateMatchPenalty,
  * lowest first. FetchPlaylistAsync and IsPlaylistUrl handle collections and produce numbered,
  * preselected items. The only state held is the shared static HttpClient, the YoutubeClient and
@@ -60,7 +60,7 @@ namespace SelreVia.Services.Download
 
         /// <summary>
         /// Returns every track of the collection, numbered from 1 in source order, each marked
-        /// selected with Status "Pending". The _spotify branch runs when IsSpotifyPlaylistOrAlbum
+        /// selected with Status "Pending". The Spotify branch runs when IsSpotifyPlaylistOrAlbum
         /// reports true, and every other input is treated as a YouTube playlist.
         /// </summary>
         public async Task<PlaylistMetadataResult> FetchPlaylistAsync(string url)
