@@ -219,7 +219,7 @@ namespace SelreVia.Views.Controls
                 dc.DrawRoundedRectangle(DefaultBgBrush, ContainerBorderPen, new Rect(0, 0, w, h), 6, 6);
 
                 var peaks = Peaks;
-                double barWidthFloat, barSpacingFloat;
+                double slotWidth, barWidth;
                 int count;
                 double currentX, barH, barTop;
 
@@ -229,24 +229,24 @@ namespace SelreVia.Views.Controls
                     // 50, slot = 8 and bar width = 6. The sine keeps each amplitude between 0.15
                     // and 0.30.
                     count = Math.Max(20, (int)(w / 8.0));
-                    barWidthFloat = w / count;
-                    barSpacingFloat = Math.Max(2, barWidthFloat - 2);
+                    slotWidth = w / count;
+                    barWidth = Math.Max(2, slotWidth - 2);
 
                     for (int i = 0; i < count; i++)
                     {
-                        currentX = i * barWidthFloat;
+                        currentX = i * slotWidth;
                         double amp = 0.15 + 0.15 * Math.Abs(Math.Sin(i * 0.2));
                         barH = Math.Max(3, amp * (waveHeight / 2 - 6) * 2);
                         barTop = centerY - barH / 2;
 
                         // Draw as rounded rect (purely DrawingContext, no UIElement)
-                        dc.DrawRoundedRectangle(UnplayedBrush, null, new Rect(currentX, barTop, barSpacingFloat, barH), 1.5, 1.5);
+                        dc.DrawRoundedRectangle(UnplayedBrush, null, new Rect(currentX, barTop, barWidth, barH), 1.5, 1.5);
                     }
 
                     // The notice is centered both ways on the wave's center line, over the
                     // placeholder bars.
-                    var rw = new FormattedText("Waiting for audio stream...", System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, RulerTypeface, 11, RulerTextBrush, dpiScale);
-                    dc.DrawText(rw, new Point((w - rw.Width) / 2, centerY - rw.Height / 2));
+                    var waitingText = new FormattedText("Waiting for audio stream...", System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, RulerTypeface, 11, RulerTextBrush, dpiScale);
+                    dc.DrawText(waitingText, new Point((w - waitingText.Width) / 2, centerY - waitingText.Height / 2));
                 }
 
                 // Draw Time Ruler
@@ -263,7 +263,6 @@ namespace SelreVia.Views.Controls
                 else if (duration <= 1800) majorStep = 120;
                 else majorStep = 300;
 
-                double stepTime = majorStep;
                 double time = 0;
                 while (time <= duration)
                 {
@@ -279,7 +278,7 @@ namespace SelreVia.Views.Controls
                     if (lx < 2) lx = 2;
                     if (lx + label.Width > w - 2) lx = w - label.Width - 2;
                     dc.DrawText(label, new Point(lx, rulerTop + 5));
-                    time += stepTime;
+                    time += majorStep;
                 }
             }
 
@@ -289,21 +288,20 @@ namespace SelreVia.Views.Controls
             // go into the two groups built below.
             _staticLayerCache = staticGroup;
 
-            // Step 2: Static bars rendering with caching for played and unplayed bars
+            // Real bars are cached in two layers, one for played and one for unplayed bars
             var peaksList = Peaks;
             // Both bar groups use identical rectangles and differ only in brush, so OnRender can
             // show progress by clipping the played group without recomputing any geometry.
             if (peaksList != null && peaksList.Count > 0)
             {
                 double innerGap = 1.5;
-                double countFloat = peaksList.Count;
-                double barWidthFloatVal = w / countFloat;
+                double slotWidth = w / peaksList.Count;
                 // Bars are never narrower than 2 px, however many peaks share the width.
-                double barSpacingFloatVal = Math.Max(2, barWidthFloatVal - innerGap);
+                double barWidth = Math.Max(2, slotWidth - innerGap);
                 // Peaks are clamped to [0.04, 1], so silence still shows a sliver. With waveHeight
                 // 70, the maximum half-height is 33, and a peak of 0.5 gives a 33 px bar centered
                 // on centerY.
-                double maxBarHeightIndicator = (waveHeight / 2) - 2;
+                double maxHalfBarHeight = (waveHeight / 2) - 2;
 
                 var unplayedGroup = new DrawingGroup();
                 var playedGroup = new DrawingGroup();
@@ -313,11 +311,11 @@ namespace SelreVia.Views.Controls
                 {
                     for (int i = 0; i < peaksList.Count; i++)
                     {
-                        double x = i * barWidthFloatVal;
+                        double x = i * slotWidth;
                         double amp = Math.Clamp(peaksList[i], 0.04f, 1.0f);
-                        double barH = Math.Max(3, amp * maxBarHeightIndicator * 2);
+                        double barH = Math.Max(3, amp * maxHalfBarHeight * 2);
                         double yBarTop = centerY - barH / 2;
-                        var rect = new Rect(x, yBarTop, barSpacingFloatVal, barH);
+                        var rect = new Rect(x, yBarTop, barWidth, barH);
 
                         dcUnplayed.DrawRoundedRectangle(UnplayedBrush, null, rect, 1.5, 1.5);
                         dcPlayed.DrawRoundedRectangle(PlayedBrush, null, rect, 1.5, 1.5);
