@@ -254,7 +254,7 @@ namespace SelreVia.ViewModels
             // IsActive is true only when the list is empty, so the first registered account
             // becomes active. Later additions start inactive. The default upload target is the
             // user's own ID.
-            var itemAccount = new RobloxAccount
+            var newAccount = new RobloxAccount
             {
                 Name = resolvedName,
                 EncryptedApiKey = EncryptionService.Encrypt(NewApiKey.Trim()),
@@ -270,13 +270,13 @@ namespace SelreVia.ViewModels
                 StatusMessage = $"Connected (Izin: {communityDisplay})"
             };
 
-            await DatabaseService.Instance.SaveAccountAsync(itemAccount);
+            await DatabaseService.Instance.SaveAccountAsync(newAccount);
             await LoadAccountsAsync();
             // CancelEdit resets the form and writes its own "cancelled" message, so the success
             // message must be set after it or it would be overwritten.
             CancelEdit();
 
-            StatusFeedback = $"Akun '{itemAccount.Name}' berhasil terdaftar dengan izin akses ke: {communityDisplay}.";
+            StatusFeedback = $"Akun '{newAccount.Name}' berhasil terdaftar dengan izin akses ke: {communityDisplay}.";
             AccountsChanged?.Invoke();
         }
 

@@ -611,7 +611,7 @@ namespace SelreVia.ViewModels
 
             // A newer load started while this one was reading; that newer task updates the view,
             // so this result is dropped.
-            if (version != System.Threading.Volatile.Read(ref _sourceLoadVersion)) return;
+            if (version != Volatile.Read(ref _sourceLoadVersion)) return;
 
             OriginalPeaks = peaks;
             if (fileDur > 0)

@@ -82,7 +82,7 @@ namespace SelreVia.ViewModels
                         var result = await UploadQueueManager.Instance.CheckPendingJobModerationAsync(job);
                         // Only a true result ends the retry here. Any other result falls through
                         // to the status check and then to RetryJob.
-                        if (result == true)
+                        if (result)
                             return;
                     }
 

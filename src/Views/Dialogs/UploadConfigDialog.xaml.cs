@@ -91,16 +91,15 @@ namespace SelreVia.Views.Dialogs
             else
             {
                 TxtSongName.Text = songName;
-                var defaultName = MetadataSanitizer.SanitizeRobloxName(songName);
-                TxtRobloxName.Text = defaultName;
+                TxtRobloxName.Text = MetadataSanitizer.SanitizeRobloxName(songName);
             }
 
-            var creatorInfo = !string.IsNullOrWhiteSpace(permissionInfo)
+            var permissionLabel = !string.IsNullOrWhiteSpace(permissionInfo)
                 ? permissionInfo
                 : "Default (Universe UNIVERSE_ID)";
 
             TxtAccount.Text = "Akun: " + accountName;
-            TxtTarget.Text = $"Target: {targetName} (Izin akses: {creatorInfo})";
+            TxtTarget.Text = $"Target: {targetName} (Izin akses: {permissionLabel})";
             // The slider clamps to 1.0–3.0 and snaps to 0.1, so an initial speed of 3.5 shows as
             // 3.0, and HasPreprocessingChanged reports a change at once (difference 0.5).
             SliderSpeed.Value = _initialSpeed;
@@ -209,8 +208,8 @@ namespace SelreVia.Views.Dialogs
 
             // The reciprocal of the speed, to three places: 2.3x gives 0.435, always written with
             // a dot whatever the culture.
-            double robloxPb = Math.Round(1.0 / speed, 3);
-            TxtRobloxSpeedAdvice.Text = $"Studio PlaybackSpeed = {robloxPb.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture)}";
+            double studioPlaybackSpeed = Math.Round(1.0 / speed, 3);
+            TxtRobloxSpeedAdvice.Text = $"Studio PlaybackSpeed = {studioPlaybackSpeed.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture)}";
 
             if (HasPreprocessingChanged)
             {
