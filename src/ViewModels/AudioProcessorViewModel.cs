@@ -281,14 +281,24 @@ namespace SelreVia.ViewModels
             {
                 if (SetProperty(ref _originalCurrentTime, value))
                 {
-                    // Only the original position raises its label updates in the setter; the
-                    // processed label is raised from the timer tick instead.
+                    // Each position raises its label updates in its setter, so ticks, seeks and
+                    // rewinds all refresh the text.
                     OnPropertyChanged(nameof(FormattedOriginalCurrent));
                     OnPropertyChanged(nameof(FormattedOriginalCurrentWithTenths));
                 }
             }
         }
-        public double ProcessedCurrentTime { get => _processedCurrentTime; set => SetProperty(ref _processedCurrentTime, value); }
+        public double ProcessedCurrentTime
+        {
+            get => _processedCurrentTime;
+            set
+            {
+                if (SetProperty(ref _processedCurrentTime, value))
+                {
+                    OnPropertyChanged(nameof(FormattedProcessedCurrent));
+                }
+            }
+        }
 
         public AudioOutputDevice? SelectedOutputDevice
         {
@@ -457,7 +467,7 @@ namespace SelreVia.ViewModels
             // Seek commands act only on a double parameter and move the shown position at once,
             // because the timer does not tick while paused.
             SeekOriginalCommand = new RelayCommand(p => { if (p is double sec) { _audioEngine.SeekOriginal(sec); OriginalCurrentTime = sec; } });
-            SeekProcessedCommand = new RelayCommand(p => { if (p is double sec) { _audioEngine.SeekProcessed(sec); ProcessedCurrentTime = sec; OnPropertyChanged(nameof(FormattedProcessedCurrent)); } });
+            SeekProcessedCommand = new RelayCommand(p => { if (p is double sec) { _audioEngine.SeekProcessed(sec); ProcessedCurrentTime = sec; } });
             // The playhead markers use the same 0.2 s gap and 3600 s fallback as the typed trim
             // fields, but they go through the seconds setters, so the text fields are reformatted.
             SetStartToPlayheadCommand = new RelayCommand(() => { TrimStartSeconds = Math.Clamp(OriginalCurrentTime, 0, Math.Max(0, TrimEndSeconds - 0.2)); });
@@ -482,8 +492,7 @@ namespace SelreVia.ViewModels
                 Interval = TimeSpan.FromMilliseconds(25)
             };
 
-            // Each tick copies engine positions into the view; the processed label needs an
-            // explicit notification because its setter raises none.
+            // Each tick copies engine positions into the view; the setters raise the labels.
             _playbackTimer.Tick += (_, _) =>
             {
                 if (IsOriginalPlaying)
@@ -494,7 +503,6 @@ namespace SelreVia.ViewModels
                 if (IsProcessedPlaying)
                 {
                     ProcessedCurrentTime = _audioEngine.ProcessedCurrentSeconds;
-                    OnPropertyChanged(nameof(FormattedProcessedCurrent));
                 }
             };
         }
